@@ -23,7 +23,12 @@ namespace ApiServer
     /// <summary>
     /// An entry of the tree: a node when it has children, a tag when it has samples, or both.
     /// </summary>
-    public record Item(long Id, string Name, List<Item> Children, List<Sample> Samples, List<BatchData> Batches);
+    public record Item(long Id, string Name, List<Item> Children, List<Sample> Samples, List<BatchData> Batches)
+    {
+        public bool IsNode => this.Children != null;
+
+        public bool IsTag => this.Samples != null;
+    }
 
     public record Data(string Version, string UserName, string Password, List<Item> Nodes);
 
@@ -83,7 +88,7 @@ namespace ApiServer
                 }
             });
 
-            object Head(Item item) => new { item.Id, item.Name, IsNode = item.Children != null, IsTag = item.Samples != null };
+            object Head(Item item) => new { item.Id, item.Name, item.IsNode, item.IsTag };
 
             // The batch of that name on the node holding the tag, overlapping the time from the hint up to now.
             BatchData FindBatch(long tagId, string name, DateTime hint) =>
@@ -96,7 +101,7 @@ namespace ApiServer
             app.MapGet("/version", () => Results.Json(data.Version));
 
             app.MapGet("/nodes/{id}", (long id) => items.TryGetValue(id, out var item)
-                ? Results.Json(new { item.Id, item.Name, IsNode = item.Children != null, IsTag = item.Samples != null, Children = (item.Children ?? []).Select(Head) })
+                ? Results.Json(new { item.Id, item.Name, item.IsNode, item.IsTag, Children = (item.Children ?? []).Select(Head) })
                 : Results.NotFound());
 
             app.MapPost("/nodes/paths", (string[] paths) =>
@@ -125,7 +130,7 @@ namespace ApiServer
                         var next = node.Children.FirstOrDefault(c => c.Id == item.Id);
                         if (next == null)
                         {
-                            node.Children.Add(next = new PathNode(item.Id, item.Name, item.Children != null, item.Samples != null, []));
+                            node.Children.Add(next = new PathNode(item.Id, item.Name, item.IsNode, item.IsTag, []));
                         }
 
                         node = next;
