@@ -42,14 +42,22 @@ namespace GallaTor.Adapter
                 Client.MakeHttpClient(configuration.ServerUri, configuration.UserName, configuration.Password),
                 logger);
 
-            var serverVersion = apiclient.GetServerVersion();
-            logger?.LogInfoMessage("Connection.Create", "Connected to server: " + serverVersion);
+            try
+            {
+                var serverVersion = apiclient.GetServerVersion();
+                logger?.LogInfoMessage("Connection.Create", "Connected to server: " + serverVersion);
 
-            var tagIO = new TagIO(apiclient, logger);
+                var tagIO = new TagIO(apiclient, logger);
 
-            var nodes = BuildNodes(configuration.NodePaths, apiclient, logger, tagIO);
+                var nodes = BuildNodes(configuration.NodePaths, apiclient, logger, tagIO);
 
-            return new Connection(configuration, logger, apiclient, nodes);
+                return new Connection(configuration, logger, apiclient, nodes);
+            }
+            catch
+            {
+                apiclient.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -134,8 +142,8 @@ namespace GallaTor.Adapter
             }
             catch (Exception ex)
             {
-                // Logged here because Create has no handler of its own; the exception is rethrown
-                // unchanged.
+                // Logged here because Create's handler only disposes the client; the exception is
+                // rethrown unchanged.
                 logger?.LogErrorMessage("Connection.BuildNodes", $"Initialization failed:\n{ex}");
                 throw;
             }

@@ -5,6 +5,7 @@ namespace GallaTor.Adapter.Tests
     using System.Linq;
     using System.Net;
     using System.Net.Http;
+    using System.Net.NetworkInformation;
     using ApiServer;
     using Base;
     using Microsoft.AspNetCore.Builder;
@@ -55,6 +56,10 @@ namespace GallaTor.Adapter.Tests
             Assert.Throws<EnumerationException>(() => this.Connect("secret", "/Missing"));
             var ex = Assert.Throws<HttpRequestException>(() => this.Connect("wrong"));
             Assert.Equal(HttpStatusCode.Unauthorized, ex.StatusCode);
+            var port = new Uri(this.server.Urls.First()).Port;
+            Assert.DoesNotContain(
+                IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(),
+                c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established);
         }
 
         [Fact]
