@@ -4,10 +4,8 @@ namespace GallaTor.Adapter
     using System.Collections.Generic;
     using Base;
     using API;
-    using Newtonsoft.Json.Linq;
     using System.Linq;
     using System.Diagnostics;
-    using System.Security.Cryptography;
     using static Utils;
 
     public class Connection : IConnection, ILogger
