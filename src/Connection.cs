@@ -376,12 +376,12 @@ namespace GallaTor.Adapter
 
                 if (tag?.TagIO is ITagIO io)
                 {
-                    if (!map.TryGetValue(io, out var tagIndexMap))
+                    if (!map.TryGetValue(io, out var tagIndexes))
                     {
-                        tagIndexMap = new List<(ITag, int)>();
-                        map.Add(io, tagIndexMap);
+                        tagIndexes = new List<(ITag, int)>();
+                        map.Add(io, tagIndexes);
                     }
-                    tagIndexMap.Add((tag, tagIndex));
+                    tagIndexes.Add((tag, tagIndex));
                 }
             }
 
